@@ -1,12 +1,10 @@
 using Common.Enum;
-using Common.FunctionsHelper;
 using Common.GlobalProperties;
 using Common.Helper;
 using Common.Model;
 using DbManager;
 using DbManager.Interfaces;
 using DbManager.Model;
-using DbManager.Operation;
 using DbManager.DbOperatons;
 using System;
 using System.Data.SqlClient;
