@@ -41,7 +41,7 @@ namespace Common.GlobalProperties
 {
     public class GlobalServerProperty
     {
-        private static readonly GlobalServerProperty _instance = new GlobalServerProperty();
+        private static readonly GlobalServerProperty _instance = new();
 
         public static GlobalServerProperty Instance() => _instance;
 

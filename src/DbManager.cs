@@ -9,7 +9,7 @@ namespace DbManager
         // Hands out the class of this assembly that implements T.
         public static void Instance<T>(out T instance)
         {
-            var type = typeof(DbManager).Assembly.GetTypes().First(t => t.IsClass && !t.IsAbstract && typeof(T).IsAssignableFrom(t));
+            var type = typeof(DbManager).Assembly.GetTypes().First(t => !t.IsAbstract && typeof(T).IsAssignableFrom(t));
             instance = (T)Activator.CreateInstance(type);
         }
     }
