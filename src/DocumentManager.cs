@@ -98,15 +98,15 @@ namespace Server.SF_DocumentManager
                         // and the port from the third, e.g. "srv:x:1500" gives
                         // "srv\SQLEXPRESS,1500". Otherwise the whole address is used with port
                         // 1433.
-                        var dbConnString = serverAddress.Split(':').Length > 2 ? serverAddress.Split(':')[0] + @"\SQLEXPRESS," + (serverAddress.Split(':')?[2] ?? "1433") : serverAddress + @"\SQLEXPRESS,1433";
+                        var dataSource = serverAddress.Split(':').Length > 2 ? serverAddress.Split(':')[0] + @"\SQLEXPRESS," + (serverAddress.Split(':')?[2] ?? "1433") : serverAddress + @"\SQLEXPRESS,1433";
 
                         // Doubling ] keeps the name valid inside a bracketed identifier.
                         var dbName = dbContext.Database.Connection.Database.Replace("]", "]]");
 
                         var dbshrink = $"DBCC SHRINKDATABASE([{dbName}])";
-                        var builder = $@"Data Source = {dbConnString};Initial Catalog = ERP;User ID = sa;Password = <password>;";
+                        var connectionString = $@"Data Source = {dataSource};Initial Catalog = ERP;User ID = sa;Password = <password>;";
 
-                        using (var connection = new SqlConnection(builder))
+                        using (var connection = new SqlConnection(connectionString))
                         {
                             connection.Open();
                             using (var command = new SqlCommand(dbshrink, connection))
@@ -119,7 +119,7 @@ namespace Server.SF_DocumentManager
                         // Quotes are doubled for the T-SQL string literal.
                         var dbBackup = $"BACKUP DATABASE [{dbName}] TO DISK = '{dbNewPath.Replace("'", "''")}'"; 
                 
-                        using (var connection = new SqlConnection(builder))
+                        using (var connection = new SqlConnection(connectionString))
                         {
                             connection.Open();
                             using (var command = new SqlCommand(dbBackup, connection))
